@@ -1,0 +1,7 @@
+namespace NorviRex.App.ViewModels;
+
+public interface IPage
+{
+    void OnNavigatedTo() { }
+    void OnNavigatedFrom() { }
+}
