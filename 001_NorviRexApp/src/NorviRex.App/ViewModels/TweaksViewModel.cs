@@ -32,9 +32,9 @@ public sealed class TweakItemViewModel : ObservableObject
         {
             switch (Tweak.Restart)
             {
-                case RestartRequirement.LogoffRequired:
+                case RestartRequirement.Logoff:
                     return "Sign-out required";
-                case RestartRequirement.RestartRequired:
+                case RestartRequirement.Restart:
                     return "Restart required";
                 default:
                     return null;

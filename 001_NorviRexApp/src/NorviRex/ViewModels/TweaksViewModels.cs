@@ -29,12 +29,12 @@ public sealed class TweaksViewModel : ObservableObject, IPage
 
         ApplyEssentialCommand = new AsyncCommand(async () =>
         {
-            await ProfileFlow.RunAsync(TweakProfile.EssentialTweaks);
+            await ProfileFlow.RunAsync(TweakProfile.Essential);
             await RefreshAllAsync();
         });
         ApplyCompetitiveCommand = new AsyncCommand(async () =>
         {
-            await ProfileFlow.RunAsync(TweakProfile.CompetitiveTweaks);
+            await ProfileFlow.RunAsync(TweakProfile.Competitive);
             await RefreshAllAsync();
         });
         SelectCategoryCommand = new RelayCommand(p =>
