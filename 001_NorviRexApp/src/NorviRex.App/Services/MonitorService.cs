@@ -63,7 +63,8 @@ public sealed class MonitorService : IDisposable
             {
                 double cpu = _system.SampleCpu();
                 double? gpu = _gpu.Sample();
-                var (total, available, fraction) = _system.SampleMemory();
+                var (used, total, percent) = _system.SampleMemory();
+                double available = total - used, fraction = percent / 100;
 
                 // GetProcesses is the one expensive call here, so it runs only on the
                 // first tick and every fifth after.
@@ -87,7 +88,7 @@ public sealed class MonitorService : IDisposable
             Push(_ram, sample.fraction * 100);
 
             RamTotalGb = sample.total;
-            RamUsedGb = sample.total - sample.total * sample.fraction;
+            RamUsedGb = sample.total - sample.available;
             GpuAvailable = sample.gpu.HasValue;
 
             if (sample.processCount is int p) ProcessCount = p;

@@ -1,0 +1,30 @@
+using System.Windows.Input;
+
+namespace NorviRex.App.Mvvm;
+
+/// <summary>A command over a delegate; WPF asks again whether it can run whenever input changes.</summary>
+public sealed class RelayCommand : ICommand
+{
+    private readonly Action<object?> _execute;
+    private readonly Func<bool>? _canExecute;
+
+    public RelayCommand(Action execute, Func<bool>? canExecute = null) : this(_ => execute(), canExecute)
+    {
+    }
+
+    public RelayCommand(Action<object?> execute, Func<bool>? canExecute = null)
+    {
+        _execute = execute;
+        _canExecute = canExecute;
+    }
+
+    public event EventHandler? CanExecuteChanged
+    {
+        add => CommandManager.RequerySuggested += value;
+        remove => CommandManager.RequerySuggested -= value;
+    }
+
+    public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
+
+    public void Execute(object? parameter) => _execute(parameter);
+}
