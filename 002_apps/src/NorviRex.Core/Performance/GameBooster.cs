@@ -45,9 +45,10 @@ public sealed class GameBooster
         {
             if (_cts is not null) return;
             _cts = new CancellationTokenSource();
-            _ = WatchAsync(_cts.Token);
             Log.Info("Game Booster started");
             Raise("Waiting for Fortnite…");
+            var token = _cts.Token;
+            _ = Task.Run(() => WatchAsync(token));
         }
     }
 
