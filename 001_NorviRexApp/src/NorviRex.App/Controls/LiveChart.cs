@@ -106,7 +106,7 @@ public sealed class LiveChart : FrameworkElement
         {
             double x = plot.Left + plot.Width * t / (ticks.Length - 1);
             var label = Text(ticks[t], 11, LabelBrush, LabelFace, dpi);
-            double lx = Math.Clamp(x - label.Width / 2, plot.Left - 4, plot.Right - label.Width);
+            double lx = Math.Clamp(x - label.Width / 2, plot.Left - 4, Math.Max(plot.Left - 4, plot.Right - label.Width));
             dc.DrawText(label, new Point(lx, plot.Bottom + 8));
         }
 
@@ -124,7 +124,7 @@ public sealed class LiveChart : FrameworkElement
                                plot.Bottom - plot.Height * v / 100.0);
         }
 
-        int cut = _hover ?? values.Count - 1;
+        int cut = Math.Min(_hover ?? values.Count - 1, values.Count - 1);
 
         // Fill first, under both strokes.
         dc.DrawGeometry(AreaBrush, null,
@@ -141,7 +141,7 @@ public sealed class LiveChart : FrameworkElement
 
         var tip = Text($"{values[cut]:0}%", 12, Brushes.White, ValueFace, dpi);
         double w = tip.Width + 16, h = tip.Height + 8;
-        double tx = Math.Clamp(p.X - w / 2, plot.Left, plot.Right - w);
+        double tx = Math.Clamp(p.X - w / 2, plot.Left, Math.Max(plot.Left, plot.Right - w));
         double ty = p.Y - h - 16 < plot.Top ? p.Y + 16 : p.Y - h - 16;
 
         dc.DrawRoundedRectangle(TooltipBrush, TooltipPen, new Rect(tx, ty, w, h), 4, 4);

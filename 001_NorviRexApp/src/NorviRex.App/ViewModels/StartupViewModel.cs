@@ -47,13 +47,19 @@ public sealed class StartupViewModel : ObservableObject, IPage
     private async Task LoadAsync()
     {
         IsLoading = true;
-        var entries = await Task.Run(StartupManager.List);
-        Items.Clear();
-        foreach (var e in entries)
-            Items.Add(new StartupItemViewModel(e, RaiseCounts));
-        IsLoading = false;
-        RaiseCounts();
-        OnPropertyChanged(nameof(IsEmpty));
+        try
+        {
+            var entries = await Task.Run(StartupManager.List);
+            Items.Clear();
+            foreach (var e in entries)
+                Items.Add(new StartupItemViewModel(e, RaiseCounts));
+        }
+        finally
+        {
+            IsLoading = false;
+            RaiseCounts();
+            OnPropertyChanged(nameof(IsEmpty));
+        }
         // Icons load lazily.
         await Task.WhenAll(Items.Select(i => i.LoadIconAsync()));
     }

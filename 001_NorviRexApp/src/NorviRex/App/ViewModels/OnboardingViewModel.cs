@@ -142,6 +142,7 @@ public sealed class OnboardingViewModel : ObservableObject
 
     public string DoneSummary => AppliedCount > 0
         ? $"{AppliedCount} optimization{(AppliedCount == 1 ? "" : "s")} applied. Each one can be restored from Backup & Restore."
+        : Results.Count > 0 ? "None of these optimizations could be applied. No changes were kept."
         : "Everything in this profile was already applied.";
 
     public AsyncCommand NextCommand { get; }

@@ -36,20 +36,22 @@ public sealed class RegistryOptionStringAction : ITweakAction
     {
         var opts = Parse(RegistrySnapshot.Read(_hive, _keyPath, _valueName()).Item1 as string ?? "");
         opts[_option] = _optionValue;
-        string rebuilt = string.Concat(opts.Select(kv => kv.Key + "=" + kv.Value + ";"));
+        string rebuilt = string.Concat(opts.Select(kv => kv.Key + (kv.Value is null ? "" : "=" + kv.Value) + ";"));
         RegistrySnapshot.Write(_hive, _keyPath, _valueName(), rebuilt, RegistryValueKind.String);
     }
 
     public void Restore(JsonNode snapshot) => RegistrySnapshot.Restore(_hive, _keyPath, _valueName(), snapshot);
 
-    private static OrderedDictionary<string, string> Parse(string raw)
+    private static OrderedDictionary<string, string?> Parse(string raw)
     {
-        var result = new OrderedDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var result = new OrderedDictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
         foreach (string part in raw.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             int eq = part.IndexOf('=');
             if (eq > 0)
                 result[part[..eq]] = part[(eq + 1)..];
+            else
+                result[part] = null;
         }
         return result;
     }
