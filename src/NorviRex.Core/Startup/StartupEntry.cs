@@ -20,5 +20,5 @@ public sealed record StartupEntry(
     bool Enabled,
     /// <summary>The registry hive holding the StartupApproved toggle.</summary>
     RegistryHive ApprovedHive,
-    /// <summary>The StartupApproved value name controlling this entry.</summary>
+    /// <summary>The StartupApproved subkey holding this entry's toggle.</summary>
     string? ApprovedKey);

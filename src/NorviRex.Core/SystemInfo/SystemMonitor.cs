@@ -30,11 +30,11 @@ public sealed class SystemMonitor
         return totalDelta == 0 ? 0 : Math.Clamp(100.0 * (totalDelta - idleDelta) / totalDelta, 0, 100);
     }
 
-    /// <summary>Memory in GB: used, total, and physical speed (MHz).</summary>
-    public (double UsedGb, double TotalGb, double SpeedMhz) SampleMemory()
+    /// <summary>Memory in GB: used, total, and the memory load (percent in use).</summary>
+    public (double UsedGb, double TotalGb, double LoadPercent) SampleMemory()
     {
-        var (total, avail, speed) = SystemProfile.MemoryStatus();
-        return ((total - avail) / (1024.0 * 1024 * 1024), total / (1024.0 * 1024 * 1024), (double)speed);
+        var (total, avail, load) = SystemProfile.MemoryStatus();
+        return ((total - avail) / (1024.0 * 1024 * 1024), total / (1024.0 * 1024 * 1024), load);
     }
 
     /// <summary>Total process count, enumerated on demand (no background sampling thread).</summary>
