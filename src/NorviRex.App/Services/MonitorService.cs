@@ -76,7 +76,7 @@ public sealed class MonitorService : IDisposable
                     Process[] all = Process.GetProcesses();
                     processCount = all.Length;
                     fortniteRunning = all.Any(p =>
-                        p.ProcessName.Equals("FortniteClient-Win64-Shipping", StringComparison.OrdinalIgnoreCase));
+                        p.ProcessName.Equals(FortniteLocator.ProcessName, StringComparison.OrdinalIgnoreCase));
                     foreach (var p in all) p.Dispose();
                 }
 

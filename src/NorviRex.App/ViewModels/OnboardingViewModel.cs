@@ -99,7 +99,7 @@ public sealed class OnboardingViewModel : ObservableObject
     }
     public double SlideOffset { get => _slideOffset; private set => SetProperty(ref _slideOffset, value); }
     public bool ShowNav => Step < StepApplying;
-    public string StepCounter => $"Step {System.Math.Min(Step + 1, 5)} of 5";
+    public string StepCounter => $"Step {System.Math.Min(Step + 1, Steps.Count)} of {Steps.Count}";
 
     /// <summary>The only enforced gate: the scan must finish before reviewing results.</summary>
     public bool CanGoNext => Step != StepScan || ScanComplete;

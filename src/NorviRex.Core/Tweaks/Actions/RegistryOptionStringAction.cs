@@ -26,7 +26,7 @@ public sealed class RegistryOptionStringAction : ITweakAction
 
     public bool IsApplied()
     {
-        var raw = RegistrySnapshot.Read(_hive, _keyPath, _valueName()).Item1 as string;
+        var raw = RegistrySnapshot.Read(_hive, _keyPath, _valueName()).Value as string;
         return raw is not null && Parse(raw).TryGetValue(_option, out string? value) && value == _optionValue;
     }
 
@@ -34,7 +34,7 @@ public sealed class RegistryOptionStringAction : ITweakAction
 
     public void Apply()
     {
-        var opts = Parse(RegistrySnapshot.Read(_hive, _keyPath, _valueName()).Item1 as string ?? "");
+        var opts = Parse(RegistrySnapshot.Read(_hive, _keyPath, _valueName()).Value as string ?? "");
         opts[_option] = _optionValue;
         string rebuilt = string.Concat(opts.Select(kv => kv.Key + (kv.Value is null ? "" : "=" + kv.Value) + ";"));
         RegistrySnapshot.Write(_hive, _keyPath, _valueName(), rebuilt, RegistryValueKind.String);
