@@ -20,7 +20,7 @@ public sealed class TweaksViewModel : ObservableObject, IPage
     {
         var filters = new List<CategoryFilter> { new("All", null) };
         filters.AddRange(Enum.GetValues<TweakCategory>().Select(c => new CategoryFilter(CategoryTitle(c), c)));
-        Categories = new QuickList<CategoryFilter>(filters);
+        Categories = new ReadOnlyCollection<CategoryFilter>(filters);
         _selected = Categories[0];
 
         Items = [.. AppServices.Tweaks.All.Select(t => new TweakItemViewModel(t))];
